@@ -57,7 +57,7 @@ namespace RocketGame.Example {
             var printed = "";
             try {
                 switch (args.FirstOrDefault()) {
-                    case "round": Server.Round(Enum.Parse<PEventGameState>(args[1], true)); break;
+                    case "round" when Enum.TryParse<PEventGameState>(args[1], true, out var phase): Server.Round(phase); break;
                     case "release":
                         var device = Model.Get<PlayerDevice>(Field(Seats[int.Parse(args[1])].Index, "PlayerDevice"));
                         device.Press(ECustomInputCode.FirstButton, true);
@@ -84,7 +84,7 @@ namespace RocketGame.Example {
                     default: return Usage;
                 }
             }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException) {
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException) {
                 return Usage;
             }
 
