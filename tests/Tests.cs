@@ -202,17 +202,18 @@ public class Tests {
 
     [Fact]
     public void TryFindPlayerBet_OnlyThisSeatsLiveBetOfThisRound() {
-        Run("round bet; release 0; wait 0.1");
+        Run("round bet; release 0; wait 0.1; round play");
         var round = _host.Model.Get<PPilotState>("State").UniqueId;
         var bets = ListBets(
-            new PPilotBet { Place = 1, StateId = round },
+            new PPilotBet { Place = 2, StateId = round },
             new PPilotBet { Place = 0, StateId = round + 1 },
             new PPilotBet { Place = 0, StateId = round, Status = PPilotBetStatus.Cancel });
         _host.Model.EventManager.Invoke("OnPlayerBetRefresh");
-        Assert.Equal("Error", State());
+        Assert.Equal(new[] { "Error", "Wait" }, new[] { State(0), State(1) });
         bets.Add(new PPilotBet { Place = 0, StateId = round, Bet = 20 });
+        bets.Add(new PPilotBet { Place = 1, StateId = round });
         _host.Model.EventManager.Invoke("OnPlayerBetRefresh");
-        Assert.Equal("Play", State());
+        Assert.Equal(new[] { "Play", "Play" }, new[] { State(0), State(1) });
         Assert.Equal(20UL, Get<PPilotBet>("PilotBet").Bet);
     }
 
@@ -235,8 +236,8 @@ public class Tests {
         Run("release 1; wait 0.1");
         Assert.Equal("Bet", State(1));
         bets.Add(new PPilotBet { Place = 0, StateId = round });
-        _host.Model.EventManager.Invoke("OnPlayerBetRefresh");
-        Assert.Equal("Bet", State(0));
+        Run("round play");
+        Assert.Equal("Play", State(0));
     }
 
     [Fact]
