@@ -59,7 +59,7 @@ namespace RocketGame.Example {
                 switch (args.FirstOrDefault()) {
                     case "round" when Enum.TryParse<PEventGameState>(args[1], true, out var phase): Server.Round(phase); break;
                     case "release":
-                        var device = Model.Get<PlayerDevice>(Field(Seats[int.Parse(args[1])].Index, "PlayerDevice"));
+                        var device = Model.Get<PlayerDevice>(Field(SeatOf(args), "PlayerDevice"));
                         device.Press(ECustomInputCode.FirstButton, true);
                         device.Press(ECustomInputCode.FirstButton, false);
                         break;
@@ -78,7 +78,7 @@ namespace RocketGame.Example {
                         break;
                     case "connect": GameClient.Connected = true; break;
                     case "stats":
-                        var stats = Model.Get<SolreTec.GameStats.GameStats>(Field(Seats[int.Parse(args[1])].Index, "GameStats"));
+                        var stats = Model.Get<SolreTec.GameStats.GameStats>(Field(SeatOf(args), "GameStats"));
                         printed = $"stats {args[1]}: " + string.Join(" ", stats?.Select(s => $"{s.Key}={s.Value}") ?? new string[0]) + "\n";
                         break;
                     default: return Usage;
@@ -99,8 +99,11 @@ namespace RocketGame.Example {
             }
         }
 
+        /// <summary>The seat a command names in its first argument.</summary>
+        private int SeatOf(string[] args) => Seats[int.Parse(args[1])].Index;
+
         private PEventAmount Amount(string[] args) {
-            return new PEventAmount { Place = (uint)Seats[int.Parse(args[1])].Index, Amount = long.Parse(args[2]), Token = GameClient.GetToken() };
+            return new PEventAmount { Place = (uint)SeatOf(args), Amount = long.Parse(args[2]), Token = GameClient.GetToken() };
         }
 
         public string SeatLine(int seat) {
