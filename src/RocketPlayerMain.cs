@@ -55,8 +55,8 @@ namespace RocketGame.FsmPlayer
         protected void OnBetDefaultChanged() {
             var currentBetDefault = Model.GetInt("BetDefault");
 
-            // The first value seen only primes the cache; the FSM is notified only when the
-            // default changes away from 0.
+            // The first value seen only primes the cache; the FSM is notified when the default
+            // changes to a nonzero value.
             if (currentBetDefault == _lastBetDefault) return;
 
             // Пропускаем установку дефолтного значения при инициализации
@@ -65,9 +65,7 @@ namespace RocketGame.FsmPlayer
                 return;
             }
 
-            // Note that this tests the previous value, so only a change from a zero default
-            // reaches the states.
-            if(_lastBetDefault == 0)
+            if(currentBetDefault != 0)
                 Fsm.Invoke("OnBetDefaultChanged");
 
             _lastBetDefault = currentBetDefault;

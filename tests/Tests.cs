@@ -159,6 +159,9 @@ public class Tests {
     public void J11_DefaultBetChange() {
         Run("round bet; default 0; default 50");
         Assert.False(Get<bool>("SetDefaultBet"));
+        Set("SetDefaultBet", true);
+        Run("default 100");
+        Assert.False(Get<bool>("SetDefaultBet"));
     }
 
     [Fact]
@@ -279,7 +282,7 @@ public class Tests {
     }
 
     [Fact]
-    public void OnBetDefaultChanged_OnlyAChangeFromZeroReachesTheStates() {
+    public void OnBetDefaultChanged_TheFirstValueAndAZeroDefaultDoNotReachTheStates() {
         Run("round bet; default 50; default 0; default 0");
         Assert.True(Get<bool>("SetDefaultBet"));
         Run("default 100");
