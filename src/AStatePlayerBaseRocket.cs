@@ -124,7 +124,7 @@ namespace RocketGame.FsmPlayer {
         protected bool TryFindPlayerBet(out PPilotBet bet) {
             // Only a bet for this seat in the current round that is not cancelled counts; matching
             // is by round UniqueId.
-            bet = CurrentPilotBets.FirstOrDefault(b => (long)b.Place == PlayerIndex && b.StateId == State.UniqueId && b.Status != PPilotBetStatus.Cancel);
+            bet = CurrentPilotBets.FirstOrDefault(b => b.Place == PlayerIndex && b.StateId == State.UniqueId && b.Status != PPilotBetStatus.Cancel);
 
             return bet != null;
         }
@@ -156,7 +156,7 @@ namespace RocketGame.FsmPlayer {
         /// must rise by at least the goal; for a negative goal, it must fall by at least that much.
         /// </summary>
         protected void StatsCheckBalance(long balanceDeltaGoal, long balanceBefore, RepeatedField<PBalance> balances, string statPrefix, bool isExpiredBalance) {
-            var playerBalance = balances.FirstOrDefault(b => (long)b.Place == PlayerIndex);
+            var playerBalance = balances.FirstOrDefault(b => b.Place == PlayerIndex);
 
             if (playerBalance == null) {
                 Stats.AddStat($"{statPrefix}ErrorBalanceResponseNotFound", 1);
@@ -193,7 +193,7 @@ namespace RocketGame.FsmPlayer {
         private void OnGameEvent(PGameEvent ev) {
             // Only a positive cash-in for this seat counts as player activity; cash-outs do not
             // reset the idle timer.
-            if (ev.Balance != null && (long)ev.Balance.Place == PlayerIndex && ev.Balance.Amount > 0) {
+            if (ev.Balance != null && ev.Balance.Place == PlayerIndex && ev.Balance.Amount > 0) {
                 LastInputTime = DateTime.Now;
             }
 
@@ -201,7 +201,7 @@ namespace RocketGame.FsmPlayer {
         }
 
         private void LogGameEvent(PGameEvent ev) {
-            if (ev.Balance != null && (long)ev.Balance.Place == PlayerIndex) {
+            if (ev.Balance != null && ev.Balance.Place == PlayerIndex) {
                 if (ev.Balance.Amount > 0) {
                     Stats.AddStat("GameEventCashIn", 1);
                     Stats.AddStat("GameEventCashInSum", ev.Balance.Amount);
@@ -212,19 +212,19 @@ namespace RocketGame.FsmPlayer {
                 }
             }
 
-            if (ev.Jackpot != null && (long)ev.Jackpot.Place == PlayerIndex) {
+            if (ev.Jackpot != null && ev.Jackpot.Place == PlayerIndex) {
                 Stats.AddStat("GameEventJackpot", 1);
                 Stats.AddStat("GameEventJackpotSum", ev.Jackpot.Amount);
             }
 
-            if (ev.FinalBonus != null && (long)ev.FinalBonus.Place == PlayerIndex) {
+            if (ev.FinalBonus != null && ev.FinalBonus.Place == PlayerIndex) {
                 Stats.AddStat("GameEventFinalBonus", 1);
                 Stats.AddStat("GameEventFinalBonusSum", ev.FinalBonus.Amount);
             }
 
             // A global jackpot is counted only when it carries this client's token as well as this
             // seat.
-            if (ev.GlobalJackpot != null && ev.GlobalJackpot.Token.Equals(GameClient.GetToken()) && (long)ev.GlobalJackpot.Place == PlayerIndex) {
+            if (ev.GlobalJackpot != null && ev.GlobalJackpot.Token.Equals(GameClient.GetToken()) && ev.GlobalJackpot.Place == PlayerIndex) {
                 Stats.AddStat("GameEventJackpotGlobal", 1);
                 Stats.AddStat("GameEventJackpotGlobalSum", ev.GlobalJackpot.Amount);
             }
