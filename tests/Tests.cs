@@ -41,7 +41,7 @@ public class Tests {
     }
 
     [Fact]
-    public void J1_SeatStart() {
+    public void SeatStart() {
         _host.Model.Set("InfoApplied", false);
         Run("cashin 0 100; round bet; wait 1");
         Assert.Equal("Init", State());
@@ -53,7 +53,7 @@ public class Tests {
     }
 
     [Fact]
-    public void J2_PlaceABet() {
+    public void PlaceABet() {
         Run("round bet; cashin 0 500; release 0");
         Assert.Equal("BetWait", State());
         Run("wait 0.1");
@@ -63,7 +63,7 @@ public class Tests {
     }
 
     [Fact]
-    public void J3_RefusedBet() {
+    public void RefusedBet() {
         Run("round bet; release 0; wait 0.1");
         Assert.Equal("Error", State());
         Assert.Equal("Not enough balance for this bet", Get<string>("Error"));
@@ -72,7 +72,7 @@ public class Tests {
     }
 
     [Fact]
-    public void J4_LostReply() {
+    public void LostReply() {
         Run("round bet; cashin 0 100; release 0; disconnect; connect; wait 0.3");
         Assert.Equal("BetWait", State());
         Run("wait 0.3");
@@ -82,7 +82,7 @@ public class Tests {
     }
 
     [Fact]
-    public void J5_LuckyBet() {
+    public void LuckyBet() {
         Run("round bet; cashin 0 100; lucky; release 0; wait 0.1; release 0");
         Assert.Equal("Bet", State()); // cancel blocked
         Assert.Equal(100L, Get<long>("Balance"));
@@ -101,7 +101,7 @@ public class Tests {
     }
 
     [Fact]
-    public void J6_CancelABet() {
+    public void CancelABet() {
         Run("round bet; cashin 0 100; release 0; wait 0.1; disconnect; release 0");
         Assert.Equal("Bet", State());
         Assert.Equal(1, Stat("CancelBetGameClientNotConnected"));
@@ -111,7 +111,7 @@ public class Tests {
     }
 
     [Fact]
-    public void J7_RoundAndLoss() {
+    public void RoundAndLoss() {
         var logged = new List<BetStatus>();
         _host.Model.EventManager.Bind("OnLogAction", new Action<int, BetStatus, ulong, PPilotBet, float>((seat, status, id, bet, delay) => logged.Add(status)));
         Run("round bet; cashin 0 100; release 0; wait 0.1; round play");
@@ -124,7 +124,7 @@ public class Tests {
     }
 
     [Fact]
-    public void J8_TakeTheWin() {
+    public void TakeTheWin() {
         Run("round bet; cashin 0 100; release 0; wait 0.1; round play; rate 2.5; release 0");
         Assert.Equal("TakeWait", State());
         Run("wait 0.1");
@@ -135,7 +135,7 @@ public class Tests {
     }
 
     [Fact]
-    public void J9_BetDegradation() {
+    public void BetDegradation() {
         Run("cashin 0 35; round bet");
         Set("BetIndex", 3);
         Run("round play; round win; round bet");
@@ -143,7 +143,7 @@ public class Tests {
     }
 
     [Fact]
-    public void J10_GameEvents() {
+    public void GameEvents() {
         Run("cashin 0 50; cashin 0 -20; jackpot 0 7; bonus 0 8; global 0 9; jackpot 1 3");
         var expected = new Dictionary<string, long> {
             ["GameEventCashIn"] = 1, ["GameEventCashInSum"] = 50, ["GameEventCashOut"] = 1, ["GameEventCashOutSum"] = 20,
@@ -156,7 +156,7 @@ public class Tests {
     }
 
     [Fact]
-    public void J11_DefaultBetChange() {
+    public void DefaultBetChange() {
         Run("round bet; default 0; default 50");
         Assert.False(Get<bool>("SetDefaultBet"));
         Set("SetDefaultBet", true);
@@ -165,7 +165,7 @@ public class Tests {
     }
 
     [Fact]
-    public void J12_BorderSettings() {
+    public void BorderSettings() {
         Assert.Equal(new[] { false, true, true, false }, _host.Borders.SelectMany(b => b.Select(border => border.activeSelf)));
     }
 
